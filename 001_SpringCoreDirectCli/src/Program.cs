@@ -44,7 +44,7 @@ namespace SpringCoreDirectCli
             // starts after that byte, so a one-byte reply gives no text line.
             if ((answer.Length > 1) && (answer[0] == 0) && textOutput)
             {
-                ConsoleColor(ConsoleColor.Yellow);
+                ConsoleColor(System.ConsoleColor.Yellow);
                 string answerStr = StrUtils.ToStr_UTF8(answer, 1);
                 Console.WriteLine("       {0}", answerStr);
                 ConsoleColor();

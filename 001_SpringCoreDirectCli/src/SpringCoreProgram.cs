@@ -82,7 +82,7 @@ namespace SpringCoreDirectCli
 
         public void DisplayBanner()
         {
-            ConsoleColor(ConsoleColor.Cyan);
+            ConsoleColor(System.ConsoleColor.Cyan);
             Banner();
             ConsoleColor();
             Console.WriteLine();
@@ -90,7 +90,7 @@ namespace SpringCoreDirectCli
 
         public void DisplayVersion()
         {
-            ConsoleColor(ConsoleColor.White);
+            ConsoleColor(System.ConsoleColor.White);
             Console.WriteLine(AppInfo.Name + " version " + AppInfo.Version);
             ConsoleColor();
             Console.WriteLine("Build: " + AppInfo.FullVersion + ", using SpringCoreDirect.dll " + Library.ModuleInfo.FullVersion);
@@ -283,6 +283,7 @@ namespace SpringCoreDirectCli
             lo.Add(new LongOpt("direct", Argument.No, null, 'D'));
             // Codes above 255 give long-only options that have no short letter in optstring.
             lo.Add(new LongOpt("ignore-companion", Argument.No, null, 256));
+            lo.Add(new LongOpt("no-service-detect", Argument.No, null, 256));
             lo.Add(new LongOpt("no-color", Argument.No, null, 257));
             lo.Add(new LongOpt("verbose", Argument.Optional, null, 'v'));
             lo.Add(new LongOpt("help", Argument.No, null, 'h'));
@@ -293,7 +294,7 @@ namespace SpringCoreDirectCli
 
             // In the Getopt string, ':' means the option takes a required argument and '::' means
             // an optional one. Subclasses append their own letters.
-            string optstring = "lLi:pPU:A:bqv:hVBC::";
+            string optstring = "lLi:pPDU:A:bqv:hVBC::";
             OverrideArgsString(ref optstring);
 
             Getopt g = new Getopt(AppInfo.Name, args, optstring, lo.ToArray());
@@ -503,7 +504,7 @@ namespace SpringCoreDirectCli
                 }
                 else
                 {
-                    ConsoleColor(ConsoleColor.Red, ConsoleColor.White);
+                    ConsoleColor(System.ConsoleColor.Red, System.ConsoleColor.White);
                     ConsoleWriteLine("******************************************************************************");
                     ConsoleWriteLine("* SpringCard Companion Service (or an other SpringCard Direct tool) is       *");
                     ConsoleWriteLine("* already running.                                                           *");
@@ -514,7 +515,7 @@ namespace SpringCoreDirectCli
                     ConsoleColor();
                     Console.WriteLine();
 
-                    ConsoleColor(ConsoleColor.Yellow);
+                    ConsoleColor(System.ConsoleColor.Yellow);
                     Console.WriteLine("Technical data:");
                     Console.WriteLine("\tProcess:   {0}", SharedStatus.GetProcessBinary());
                     Console.WriteLine("\tOwner:     {0}", SharedStatus.GetProcessUser());
@@ -530,7 +531,7 @@ namespace SpringCoreDirectCli
                 // later listing is left to report that no devices exist.
                 if (accessMode == AccessMode.Companion)
                 {
-                    ConsoleColor(ConsoleColor.Red, ConsoleColor.White);
+                    ConsoleColor(System.ConsoleColor.Red, System.ConsoleColor.White);
                     ConsoleWriteLine("******************************************************************************");
                     ConsoleWriteLine("* SpringCard Companion Service is NOT running.                               *");
                     ConsoleWriteLine("******************************************************************************");
@@ -669,9 +670,8 @@ namespace SpringCoreDirectCli
                     Console.WriteLine("Found {0} possibly SpringCore compliant device(s):", devices.Count);
                     foreach (string devicePath in devices)
                     {
-                        // The counter i advances only for devices that opened, so the numbers
-                        // printed can differ from the indexes that --index uses whenever a device
-                        // fails to open.
+                        // The counter i advances for every device, opened or not, so the numbers
+                        // printed are the indexes that --index uses.
                         DirectDevice device = CreateAndOpenDevice(devices, i);
                         if (device != null)
                         {
@@ -694,8 +694,8 @@ namespace SpringCoreDirectCli
                                 Console.WriteLine("\t\tDevice Path:   {0}", devicePath);
                             }
                             device.Close();
-                            i++;
                         }
+                        i++;
                     }
                 }
                 // Listing always returns false so that the caller stops after printing.

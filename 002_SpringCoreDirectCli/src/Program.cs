@@ -1,7 +1,7 @@
 using System;
-using VeldaNix.SpringCore.Direct;
-using VeldaNix.LibCs;
-using VeldaNix.SmartReader.Config;
+using SpringCard.SpringCore.Direct;
+using SpringCard.LibCs;
+using SpringCard.SmartReader.Config;
 
 namespace SpringCoreDirectCli
 {

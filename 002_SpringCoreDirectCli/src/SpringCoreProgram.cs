@@ -7,8 +7,8 @@ using System.Linq;
 using System.Reflection;
 using System.Text.RegularExpressions;
 
-using VeldaNix.LibCs;
-using VeldaNix.SpringCore.Direct;
+using SpringCard.LibCs;
+using SpringCard.SpringCore.Direct;
 
 namespace SpringCoreDirectCli
 {
@@ -57,7 +57,7 @@ namespace SpringCoreDirectCli
         public int deviceIndex = -1;
         public bool showDeviceDetails = false;
         public bool dontDetectCompanion = false, dontDetectDevice = false;
-        public DirectDevice.ListMode listMode = DirectDevice.ListMode.USB_DIRECT;
+        public DirectDevice.ListMode listMode = DirectDevice.ListMode.DirectUsb;
 
         public bool authUser = false, authAdmin = false;
         public bool parse_only = false;
@@ -142,7 +142,7 @@ namespace SpringCoreDirectCli
             Logger.ConsoleShowTime = false;
             Logger.ConsoleShowContext = false;
 
-            Logger.ConsoleLevel = Logger.Level.INFO;
+            Logger.ConsoleLevel = Logger.Level.Info;
 
             if (args.Length != 0)
             {
@@ -221,11 +221,11 @@ namespace SpringCoreDirectCli
 
                 if (authUser)
                 {
-                    success = device.AuthenticateAes(DirectDevice.KeySelect.USER, authKey);
+                    success = device.AuthenticateAes(DirectDevice.KeySelect.UserKey, authKey);
                 }
                 if (authAdmin)
                 {
-                    success = device.AuthenticateAes(DirectDevice.KeySelect.ADMIN, authKey);
+                    success = device.AuthenticateAes(DirectDevice.KeySelect.AdminKey, authKey);
                 }
 
                 if (!success)
@@ -294,6 +294,7 @@ namespace SpringCoreDirectCli
             // The values 256 and above have no short letter, so these long-only options cannot
             // collide with any single-character code.
             longopts.Add(new LongOpt("ignore-companion", Argument.No, null, 256));
+            longopts.Add(new LongOpt("no-service-detect", Argument.No, null, 256));
             longopts.Add(new LongOpt("no-color", Argument.No, null, 257));
             longopts.Add(new LongOpt("verbose", Argument.Optional, null, 'v'));
             longopts.Add(new LongOpt("help", Argument.No, null, 'h'));
@@ -302,7 +303,7 @@ namespace SpringCoreDirectCli
 
             OverrideArgsOptions(ref longopts);
 
-            string shortopts = "lLi:pPU:A:bqv:hVBC::";
+            string shortopts = "lLi:pPDU:A:bqv:hVBC::";
             OverrideArgsString(ref shortopts);
 
             Getopt g = new Getopt(AppInfo.Name, args, shortopts, longopts.ToArray());
@@ -335,11 +336,11 @@ namespace SpringCoreDirectCli
                         break;
                     case 'p':
                         accessMode = AccessMode.PCSC;
-                        listMode = DirectDevice.ListMode.ALL_IN_PCSC;
+                        listMode = DirectDevice.ListMode.SpringCoreLikePcsc;
                         break;
                     case 'P':
                         accessMode = AccessMode.PCSC;
-                        listMode = DirectDevice.ListMode.ALL_IN_PCSC_UNFILTERED;
+                        listMode = DirectDevice.ListMode.AnyPcsc;
                         break;
                     case 'C':
                         accessMode = AccessMode.Companion;
@@ -347,7 +348,7 @@ namespace SpringCoreDirectCli
                         {
                             CompanionDirectDevice.UserApiUrl = o;
                         }
-                        listMode = DirectDevice.ListMode.COMPANION;
+                        listMode = DirectDevice.ListMode.Companion;
                         break;
                     case 'D':
                         // -D after -C turns the mode into run-time selection, but -D before -C is
@@ -358,7 +359,7 @@ namespace SpringCoreDirectCli
                         {
                             accessMode = AccessMode.DirectOrCompanion;
                         }
-                        listMode |= DirectDevice.ListMode.USB_DIRECT;
+                        listMode |= DirectDevice.ListMode.DirectUsb;
                         break;
                     case 'U':
                         authUser = true;
@@ -394,7 +395,7 @@ namespace SpringCoreDirectCli
                         // The level defaults to DEBUG. A numeric argument replaces it through
                         // Logger.IntToLevel, and a value that does not parse is ignored.
                         DirectDevice.UseLogger = true;
-                        Logger.ConsoleLevel = Logger.Level.DEBUG;
+                        Logger.ConsoleLevel = Logger.Level.Debug;
                         int verboseLevel;
                         if (o != null && Int32.TryParse(o, out verboseLevel))
                         {
@@ -458,13 +459,13 @@ namespace SpringCoreDirectCli
             {
                 if (exitCode == ExitCode.Success)
                 {
-                    ConsoleColor(ConsoleColorScheme.OK);
+                    ConsoleColor(ConsoleColorScheme.Success);
                     Console.WriteLine("Success");
                     ConsoleColor();
                 }
                 else
                 {
-                    ConsoleColor(ConsoleColorScheme.ERROR);
+                    ConsoleColor(ConsoleColorScheme.Error);
                     Console.WriteLine("Failed");
                     ConsoleColor();
                 }
@@ -504,7 +505,7 @@ namespace SpringCoreDirectCli
                     // Operator precedence makes this listMode &= (~ALL_USB_DIRECT | COMPANION). It
                     // clears the USB direct bits and keeps COMPANION if it is already set, but it
                     // does not add it.
-                    listMode &= ~DirectDevice.ListMode.ALL_USB_DIRECT | DirectDevice.ListMode.COMPANION;
+                    listMode &= ~DirectDevice.ListMode.DirectUsb | DirectDevice.ListMode.Companion;
                     return true;
                 }
 
@@ -541,7 +542,7 @@ namespace SpringCoreDirectCli
             {
                 Logger.Info("Using Direct access");
                 accessMode = AccessMode.Direct;
-                listMode &= ~DirectDevice.ListMode.COMPANION;
+                listMode &= ~DirectDevice.ListMode.Companion;
                 return true;
             }
             return true;
@@ -697,7 +698,7 @@ namespace SpringCoreDirectCli
                             string fullName;
                             // The vendor is left out of the name only for the tool's own brand,
                             // compared case-insensitively.
-                            if (vendorName.ToLower() != "veldanix")
+                            if (vendorName.ToLower() != "springcard")
                             {
                                 fullName = vendorName + " " + productName;
                             }

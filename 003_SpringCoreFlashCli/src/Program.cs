@@ -136,10 +136,10 @@ namespace SpringCoreFlashCli
 				// depends on the access mode; a failure here is only logged and the write is still
 				// attempted.
 				if (accessMode == AccessMode.PCSC) {
-					if (!device.Exchange(DirectDevice.CLA.SpringCard, 0x22, null, 60000))
+					if (!device.Exchange(DirectDevice.CLA.CONTROL, 0x22, null, 60000))
 						Logger.Fatal("Failed to Stop CCID slots (was it even started?)");
 				} else {
-					if (!device.Exchange(DirectDevice.CLA.SpringCard, 0xA0, null, 60000))
+					if (!device.Exchange(DirectDevice.CLA.CONTROL, 0xA0, null, 60000))
 						Logger.Fatal("Failed to Stop RDR (was it even started?)");
 					
 				}
@@ -208,7 +208,7 @@ namespace SpringCoreFlashCli
                     action = Action.GetDeviceContext;
                     break;
 
-                // Codes 1 to 3 are the values given to the long-only options, so they cannot clash
+                // Codes 1 to 4 are the values given to the long-only options, so they cannot clash
                 // with any single-character option.
                 case 1:
                     action = Action.DumpFileMeta;
@@ -224,7 +224,7 @@ namespace SpringCoreFlashCli
                     action = Action.ReadBackDevice;
                     outputFileName = arg;
                     break;
-                case 'b':
+                case 4:
                     // Addresses are parsed as hexadecimal into a 32-bit value and widened to long,
                     // so "8000000" becomes 0x08000000.
                     readbackBeginAddress = BinConvert.ParseHexInt32(arg);
@@ -244,29 +244,29 @@ namespace SpringCoreFlashCli
 
         public override void OverrideArgsOptions(ref List<LongOpt> options)
         {
-            options.Add(new LongOpt("file-meta", LongOpt.Argument.required, null, 1));
-            options.Add(new LongOpt("file-details", LongOpt.Argument.required, null, 2));
-            options.Add(new LongOpt("file", LongOpt.Argument.required, null, 'f'));
-            options.Add(new LongOpt("firmware", LongOpt.Argument.required, null, 'f'));
-            options.Add(new LongOpt("readback", LongOpt.Argument.required, null, 3));
-            options.Add(new LongOpt("begin", LongOpt.Argument.required, null, 'b'));
-            options.Add(new LongOpt("begin-addr", LongOpt.Argument.required, null, 'b'));
+            options.Add(new LongOpt("file-meta", Argument.Required, null, 1));
+            options.Add(new LongOpt("file-details", Argument.Required, null, 2));
+            options.Add(new LongOpt("file", Argument.Required, null, 'f'));
+            options.Add(new LongOpt("firmware", Argument.Required, null, 'f'));
+            options.Add(new LongOpt("readback", Argument.Required, null, 3));
+            options.Add(new LongOpt("begin", Argument.Required, null, 4));
+            options.Add(new LongOpt("begin-addr", Argument.Required, null, 4));
             // "end" and "end-addr" are synonyms, as are "begin" and "begin-addr", and "file" and
             // "firmware"; each pair shares the same option code.
-            options.Add(new LongOpt("end", LongOpt.Argument.required, null, 'e'));
-            options.Add(new LongOpt("end-addr", LongOpt.Argument.required, null, 'e'));
+            options.Add(new LongOpt("end", Argument.Required, null, 'e'));
+            options.Add(new LongOpt("end-addr", Argument.Required, null, 'e'));
 
-            options.Add(new LongOpt("context", LongOpt.Argument.no, null, 'c'));
-            options.Add(new LongOpt("reset-dfu", LongOpt.Argument.no, null, 'r'));
+            options.Add(new LongOpt("context", Argument.No, null, 'c'));
+            options.Add(new LongOpt("reset-dfu", Argument.No, null, 'r'));
             // Only passed to Dfu.Write, so it has no effect on the other actions.
-            options.Add(new LongOpt("force-reset", LongOpt.Argument.no, null, 'R'));
+            options.Add(new LongOpt("force-reset", Argument.No, null, 'R'));
         }
 
         public override void OverrideArgsString(ref string optstring)
         {
             // Letters followed by ':' take an argument; this string is appended to the common
             // options and must stay in step with the cases in OnParseArg.
-            optstring += "f:crb:e:R";
+            optstring += "f:cre:R";
         }
 
         public override void Banner()

@@ -55,5 +55,10 @@ namespace SpringCard.LibCs
         {
             return Convert.ToUInt16(text, 16);
         }
+
+        public static int ParseHexInt32(string text)
+        {
+            return Convert.ToInt32(text, 16);
+        }
     }
 }

@@ -14,6 +14,12 @@ namespace SpringCard.SpringCore.Direct
         public Dictionary<string, string> Registers { get; set; } = new Dictionary<string, string>();
         public string UserKey { get; set; }
         public string AdminKey { get; set; }
+        /// <summary>Bootloader flags, 16 bytes in hex: see DirectDevice.BootloaderFlags.</summary>
+        public string Bootloader { get; set; }
+        public bool InDfu { get; set; }
+        /// <summary>The flashed firmware: its meta lines and its image (hex), which sits at the firmware begin address.</summary>
+        public string FirmwareMeta { get; set; }
+        public string FirmwareImage { get; set; }
 
         static readonly JsonSerializerOptions Options = new JsonSerializerOptions { WriteIndented = true };
 

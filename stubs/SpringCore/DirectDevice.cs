@@ -90,6 +90,12 @@ namespace SpringCard.SpringCore.Direct
             authenticated = null;
         }
 
+        public bool Exchange(CLA cla, byte ins, byte[] data, int timeout)
+        {
+            byte[] answer;
+            return Exchange(cla, new byte[] { ins }.Concat(data ?? new byte[0]).ToArray(), out answer, timeout) && (answer[0] == StaOk);
+        }
+
         public bool Exchange(CLA cla, byte[] command, out byte[] answer, int timeout)
         {
             answer = null;
@@ -132,8 +138,13 @@ namespace SpringCard.SpringCore.Direct
                     state.Registers[BinConvert.ToHex(data, 0, 2)] = BinConvert.ToHex(data, 2, data.Length - 2);
                     return Answer(null);
 
+                case 0x22:
+                case 0xA0:
+                    return Answer(null);
+
                 case 0x8E:
                     authenticated = null;
+                    state.InDfu = false;
                     return Answer(null);
 
                 default:
@@ -202,7 +213,6 @@ namespace SpringCard.SpringCore.Direct
         }
 
         public ControlI Control { get { return new ControlI(this); } }
-        public DFUI Dfu { get { return new DFUI(this); } }
 
         /// <summary>The Control commands, each sent through Exchange.</summary>
         public class ControlI
@@ -230,22 +240,6 @@ namespace SpringCard.SpringCore.Direct
             {
                 byte[] answer;
                 return device.Execute(0x8E, null, out answer);
-            }
-        }
-
-        /// <summary>The firmware upgrade (DFU) functions.</summary>
-        public class DFUI
-        {
-            readonly DirectDevice device;
-
-            internal DFUI(DirectDevice device)
-            {
-                this.device = device;
-            }
-
-            public bool Reset()
-            {
-                return device.Control.Reset();
             }
         }
     }

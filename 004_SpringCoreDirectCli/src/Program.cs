@@ -38,8 +38,8 @@ namespace SpringCoreDirectCli
             bool action_ok = false;
 
             // The SAM AV is opened and authenticated here so every SAM action starts from an
-            // authenticated session; actions parsed with dontOpenTarget (subject, getcrt, setcrt)
-            // skip this step.
+            // authenticated session; actions parsed with dontOpenTarget (init, subject, getcrt,
+            // setcrt) skip this step.
             if ((programParameters.target == Target.SamAv) && (!programParameters.dontOpenTarget))
             {
                 if (!device.SamAv.Open())
@@ -207,7 +207,7 @@ namespace SpringCoreDirectCli
             Console.WriteLine("  -d --dump               Dump output to console (instead of writing to output file)");
             Console.WriteLine();
 
-            Usage_Common();
+            Usage_Common(true);
         }
 
         /// <summary>
@@ -385,13 +385,17 @@ namespace SpringCoreDirectCli
         }
 
         /// <summary>
-        /// Handles the "samav" target: "init"/"blank" first, otherwise a "pki" or "rsa" sub-target
-        /// forwarded to the PKI parser.
+        /// Handles the "samav" target: "init"/"blank" first, otherwise "hash" with its input file, or
+        /// a "pki" or "rsa" sub-target forwarded to the PKI parser.
         /// </summary>
         public bool ParseArgsSamAv(string[] args, ref int optind, ProgramParameters parameters)
         {
             if (!ParseArgsCommon(args, ref optind, parameters))
                 return false;
+
+            // A blank SAM refuses host authentication, so init opens the SAM itself, without it.
+            if (parameters.action == Action.Init)
+                parameters.dontOpenTarget = true;
 
             if (parameters.action == Action.Unknown)
             {
@@ -409,6 +413,12 @@ namespace SpringCoreDirectCli
                 // "Unknown action".
                 switch (subtarget)
                 {
+                    case "hash":
+                        parameters.action = Action.PkiHash;
+                        parameters.wantInputFiles = 1;
+                        optind++;
+                        break;
+
                     case "pki":
                     case "rsa":
                         optind++;
@@ -856,8 +866,8 @@ namespace SpringCoreDirectCli
             switch (programParameters.action)
             {
                 case Action.Init:
-                    // Opens the SAM again here since init and blank may run with or without the
-                    // open in main.
+                    // Opens the SAM here since init runs without the open in main, and blank
+                    // opens it again.
                     if (!device.SamAv.Open())
                     {
                         Console.WriteLine("Failed to access the SAM AV");
@@ -891,8 +901,6 @@ namespace SpringCoreDirectCli
                     }
                     break;
 
-                // No parsing path sets PkiHash, so this case runs only if the action is set
-                // elsewhere.
                 case Action.PkiHash:
                     byte[] data = ReadRawFile(inputFiles[0]);
                     byte[] hash;

@@ -15,6 +15,11 @@ namespace SpringCard.LibCs
             return (buffer == null) ? "" : Convert.ToHexString(buffer);
         }
 
+        public static string tohex(byte[] buffer)
+        {
+            return ToHex(buffer).ToLowerInvariant();
+        }
+
         public static string ToHex(byte[] buffer, int offset, int length)
         {
             return Convert.ToHexString(buffer, offset, length);

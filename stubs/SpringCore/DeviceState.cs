@@ -20,6 +20,10 @@ namespace SpringCard.SpringCore.Direct
         /// <summary>The flashed firmware: its meta lines and its image (hex), which sits at the firmware begin address.</summary>
         public string FirmwareMeta { get; set; }
         public string FirmwareImage { get; set; }
+        /// <summary>The secure elements; null when the reader has none.</summary>
+        public SamAvState SamAv { get; set; }
+        public ChipState AtEcc { get; set; }
+        public ChipState AtAes { get; set; }
 
         static readonly JsonSerializerOptions Options = new JsonSerializerOptions { WriteIndented = true };
 

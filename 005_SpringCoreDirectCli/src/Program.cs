@@ -58,7 +58,7 @@ namespace SpringCoreDirectCli
         string samReaderName = null;
         int samKeyIndex = 1;
 
-        DirectDevice.KeySelect secretKeyType = DirectDevice.KeySelect.User;
+        DirectDevice.KeySelect secretKeyType = DirectDevice.KeySelect.UserKey;
         byte[] secretKey = null;
         string secretPassPhrase = null;
 
@@ -831,9 +831,10 @@ namespace SpringCoreDirectCli
 
                 case Action.PassToKeyAes:
                     {
-                        // Only prints the derived (and, unless --no-div, diversified) key as hex;
-                        // success stays false, so the exit code reports a failure.
+                        // Only prints the derived (and, unless --no-div, diversified) key as hex,
+                        // and succeeds quietly like the other actions that only print.
                         Console.WriteLine(BinConvert.ToHex(secretKey));
+                        success = quiet = true;
                     }
                     break;
 
@@ -1040,7 +1041,18 @@ namespace SpringCoreDirectCli
             device.Close();
 
             if (success)
+            {
+                // The action's own message stands in place of the common "Success" line; a null
+                // one leaves nothing.
+                if (!quiet && (successMessage != null))
+                {
+                    ConsoleColor(ConsoleColorScheme.Success);
+                    Console.WriteLine(successMessage);
+                    ConsoleColor();
+                }
+                quiet = true;
                 CleanupCommon(ExitCode.Success);
+            }
             else
                 CleanupCommon(ExitCode.DeviceSEOperationFailed);
         }
@@ -1420,6 +1432,7 @@ namespace SpringCoreDirectCli
                     break;
 
                 case "seal-create":
+                case "auth-create":
                     action = Action.SealCreate;
                     break;
 
@@ -1430,16 +1443,22 @@ namespace SpringCoreDirectCli
                 case "seal-subject":
                     action = Action.SealSubject;
                     outCount = 1;
+                    // Moves past the action word so that optind points at the file name.
+                    optind++;
                     break;
 
                 case "seal-set":
                     action = Action.SealSet;
                     inCount = 1;
+                    // Moves past the action word so that optind points at the file name.
+                    optind++;
                     break;
 
                 case "seal-get":
                     action = Action.SealGet;
                     outCount = 1;
+                    // Moves past the action word so that optind points at the file name.
+                    optind++;
                     break;
 
                 case "seal-erase":
@@ -1579,11 +1598,11 @@ namespace SpringCoreDirectCli
                 switch (args[optind].ToLower())
                 {
                     case "user":
-                        secretKeyType = DirectDevice.KeySelect.User;
+                        secretKeyType = DirectDevice.KeySelect.UserKey;
                         break;
 
                     case "admin":
-                        secretKeyType = DirectDevice.KeySelect.Admin;
+                        secretKeyType = DirectDevice.KeySelect.AdminKey;
                         break;
 
                     default:

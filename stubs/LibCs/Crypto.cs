@@ -1,10 +1,24 @@
-// Stand-in for the utility library's cryptography helpers: ECC (P-256), PEM and RSA private keys.
+// Stand-in for the utility library's cryptography helpers: SHA-256, ECC (P-256), PEM and RSA private keys.
 using System;
 using System.IO;
 using System.Security.Cryptography;
+using System.Text;
 
 namespace SpringCard.LibCs
 {
+    public static class SHA256
+    {
+        public static byte[] Hash(string text)
+        {
+            return System.Security.Cryptography.SHA256.HashData(Encoding.UTF8.GetBytes(text));
+        }
+
+        public static byte[] HMAC(byte[] key, byte[] data)
+        {
+            return HMACSHA256.HashData(key, data);
+        }
+    }
+
     public static class PEM
     {
         public static string Create(string label, byte[] der)

@@ -30,7 +30,7 @@ namespace SpringCard.SpringCore.Direct
 
         public static bool Hash(byte algorithm, byte[] data, out byte[] hash)
         {
-            hash = (algorithm == Sha256) ? SHA256.HashData(data) : null;
+            hash = (algorithm == Sha256) ? System.Security.Cryptography.SHA256.HashData(data) : null;
             return hash != null;
         }
 
@@ -63,7 +63,7 @@ namespace SpringCard.SpringCore.Direct
         /// <summary>The reader's X509 subject, which is also the subject of its seal.</summary>
         byte[] Subject
         {
-            get { return System.Text.Encoding.UTF8.GetBytes(string.Format("CN={0},O={1},SERIALNUMBER={2}", ReadText(0x02), ReadText(0x01), ReadText(0x03))); }
+            get { return System.Text.Encoding.UTF8.GetBytes(string.Format("CN={0},O={1},SERIALNUMBER={2}", state.Text(0x02), state.Text(0x01), state.Text(0x03))); }
         }
 
         public SamAvI SamAv { get { return new SamAvI(this); } }

@@ -94,7 +94,7 @@ namespace SpringCard.SpringCore.Direct
         public bool Exchange(CLA cla, byte ins, byte[] data, int timeout)
         {
             byte[] answer;
-            return Exchange(cla, new byte[] { ins }.Concat(data ?? new byte[0]).ToArray(), out answer, timeout) && (answer[0] == StaOk);
+            return Exchange(cla, BinUtils.Concat(ins, data), out answer, timeout) && (answer[0] == StaOk);
         }
 
         public bool Exchange(CLA cla, byte[] command, out byte[] answer, int timeout)
@@ -208,7 +208,7 @@ namespace SpringCard.SpringCore.Direct
 
         static byte[] Answer(byte[] data)
         {
-            return new byte[] { StaOk }.Concat(data ?? new byte[0]).ToArray();
+            return BinUtils.Concat(StaOk, data);
         }
 
         byte[] ReadData(byte id)
@@ -224,7 +224,7 @@ namespace SpringCard.SpringCore.Direct
         bool Execute(byte ins, byte[] data, out byte[] answerData)
         {
             answerData = null;
-            byte[] command = new byte[] { ins }.Concat(data ?? new byte[0]).ToArray();
+            byte[] command = BinUtils.Concat(ins, data);
             byte[] answer;
             if (!Exchange(CLA.CONTROL, command, out answer, 1000) || (answer[0] != StaOk))
                 return false;
@@ -247,9 +247,7 @@ namespace SpringCard.SpringCore.Direct
 
         public bool AuthenticateAes(KeySelect key, byte[] value)
         {
-            if ((state == null) || (value == null) || !value.SequenceEqual(StoredKey(key)))
-                return false;
-            return true;
+            return (state != null) && (value != null) && value.SequenceEqual(StoredKey(key));
         }
 
         public bool ChangeKeyAes(KeySelect key, byte[] value)
@@ -293,9 +291,7 @@ namespace SpringCard.SpringCore.Direct
 
             public bool WriteRegister(ushort address, byte[] value)
             {
-                byte[] data = new byte[] { (byte)(address >> 8), (byte)address }.Concat(value ?? new byte[0]).ToArray();
-                byte[] answer;
-                return device.Execute(0x82, data, out answer);
+                return Execute(0x82, BinUtils.Concat(new byte[] { (byte)(address >> 8), (byte)address }, value));
             }
 
             bool Execute(byte ins, byte[] data = null)

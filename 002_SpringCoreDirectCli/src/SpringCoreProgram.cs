@@ -502,7 +502,7 @@ namespace SpringCoreDirectCli
                     Logger.Info("Using Companion with URL={0}", CompanionDirectDevice.ApiUrl());
 
                     accessMode = AccessMode.Companion;
-                    // Operator precedence makes this listMode &= (~ALL_USB_DIRECT | COMPANION). It
+                    // Operator precedence makes this listMode &= (~DirectUsb | Companion). It
                     // clears the USB direct bits and keeps COMPANION if it is already set, but it
                     // does not add it.
                     listMode &= ~DirectDevice.ListMode.DirectUsb | DirectDevice.ListMode.Companion;

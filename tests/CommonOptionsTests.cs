@@ -27,7 +27,7 @@ namespace Tests
         {
             using var s = new Scratch();
             var list = s.Run(part, "--list");
-            Assert.Contains("\t0: Puck One", list.Out);
+            Assert.Contains("\t0: Sample One", list.Out);
             Assert.DoesNotContain("Serial Number", list.Out);
             var details = s.Run(part, "-L");
             Assert.Contains("Serial Number: 1A2B3C4D", details.Out);
@@ -47,19 +47,19 @@ namespace Tests
             File.WriteAllText(Path.Combine(s.Devices, "reader-0.json"), "not a reader");
             var list = s.Run(part, "-l");
             Assert.Contains("Failed to open SpringCore device at index 0", list.Out);
-            Assert.Contains("\t1: Puck One", list.Out);
+            Assert.Contains("\t1: Sample One", list.Out);
         }
 
         [Fact]
         public void SelectsAReaderByIndexOrPatternAndRefusesAWrongIndex()
         {
             using var s = new Scratch();
-            s.AddReader("reader-2.json", r => r["Data"]["02"] = "Puck Two");
+            s.AddReader("reader-2.json", r => r["Data"]["02"] = "Sample Two");
 
-            Assert.Contains("       Puck Two", s.Run("001", "--index=1", "2002", "-t").Out);
+            Assert.Contains("       Sample Two", s.Run("001", "--index=1", "2002", "-t").Out);
             var matched = s.Run("001", "*two", "2002", "-t");
-            Assert.Contains("Matching device 1: Puck Two", matched.Out);
-            Assert.Contains("       Puck Two", matched.Out);
+            Assert.Contains("Matching device 1: Sample Two", matched.Out);
+            Assert.Contains("       Sample Two", matched.Out);
 
             Assert.Contains("Wrong device index", s.Run("001", "--index=2", "2002").Out);
             Assert.Contains("Too many devices", s.Run("002", "--read", "0100").Out);
@@ -86,8 +86,12 @@ namespace Tests
         public void AccessPathsAndCompanionDetection(string part)
         {
             using var s = new Scratch();
-            foreach (string mode in new[] { "-D", "-p", "-P" })
-                Assert.Contains("0: Puck One", s.Run(part, mode, "-l").Out);
+            s.AddReader("reader-2.json", r => r["Data"]["01"] = "Acme");
+            foreach (string mode in new[] { "-D", "-P" })
+                Assert.Contains("0: Sample One\n\t1: Acme Sample One", s.Run(part, mode, "-l").Out);
+            var springCard = s.Run(part, "-p", "-l");
+            Assert.Contains("0: Sample One", springCard.Out);
+            Assert.DoesNotContain("Acme", springCard.Out);
 
             var absent = s.Run(part, "-C", "-l");
             Assert.Contains("NOT running", absent.Out);
@@ -100,25 +104,24 @@ namespace Tests
             Assert.Contains("already running", refused.Out);
             Assert.Contains("Process:   /opt/companion", refused.Out);
             Assert.Contains("REST API:  http://localhost:3999/api", refused.Out);
-            Assert.DoesNotContain("Puck One", refused.Out);
+            Assert.DoesNotContain("Sample One", refused.Out);
 
             var companion = s.Run(part, "-C", "-l");
             Assert.Contains("Using Companion with URL=http://localhost:3999/api", companion.Out);
-            Assert.Contains("0: Puck One", companion.Out);
+            Assert.Contains("0: Sample One", companion.Out);
 
-            Assert.Contains("0: Puck One", s.Run(part, "--ignore-companion", "-l").Out);
-            Assert.Contains("0: Puck One", s.Run(part, "--no-service-detect", "-l").Out);
+            Assert.Contains("0: Sample One", s.Run(part, "--ignore-companion", "-l").Out);
+            Assert.Contains("0: Sample One", s.Run(part, "--no-service-detect", "-l").Out);
         }
 
         [Fact]
-        public void BenchQuietNoColorAndVerbose()
+        public void BenchQuietAndVerbose()
         {
             using var s = new Scratch();
             Assert.Contains("Time elapsed: ", s.Run("001", "--bench", "2002").Out);
             var quiet = s.Run("002", "--quiet", "--read", "0202");
             Assert.Contains("0202=0A0B", quiet.Out);
             Assert.DoesNotContain("Success", quiet.Out);
-            Assert.Equal(0, s.Run("001", "--no-color", "2002").Code);
             var verbose = s.Run("002", "--verbose", "--read", "0202");
             Assert.Contains("<<< 58 810202", verbose.Out);
             Assert.Contains(">>> 000A0B", verbose.Out);

@@ -12,9 +12,9 @@ namespace Tests
             using var s = new Scratch();
             var hex = s.Run("001", "2002");
             Assert.Contains("<<< 58 2002", hex.Out);
-            Assert.Contains(">>>    005075636B204F6E65", hex.Out);
-            Assert.DoesNotContain("       Puck One", hex.Out);
-            Assert.Contains("       Puck One", s.Run("001", "--text", "2002").Out);
+            Assert.Contains(">>>    0053616D706C65204F6E65", hex.Out);
+            Assert.DoesNotContain("       Sample One", hex.Out);
+            Assert.Contains("       Sample One", s.Run("001", "--text", "2002").Out);
         }
 
         [Fact]
@@ -57,6 +57,12 @@ namespace Tests
             Assert.Contains("Writing configuration...\n\t0202=01\n\t0203=CAFE", applied.Out);
             Assert.Contains(">>>    00CAFE", s.Run("001", "810203").Out);
             Assert.Contains("0202=01", s.Run("002", "--file", s.In("a.multiconf"), "--quiet").Out);
+
+            // A refused write stops the run; the registers written before it stay written.
+            s.Run("005", "lock-consts");
+            File.WriteAllText(s.In("b.multiconf"), "0202=05\n0100=02\n");
+            Assert.Contains("Failed to write register 0100", s.Run("002", s.In("b.multiconf")).Out);
+            Assert.Equal("05", (string)s.State()["Registers"]["0202"]);
         }
 
         [Fact]

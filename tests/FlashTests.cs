@@ -21,10 +21,10 @@ namespace Tests
 
         static byte[] Be(long value, int size) => Enumerable.Range(0, size).Select(i => (byte)(value >> (8 * (size - 1 - i)))).ToArray();
 
-        static string Firmware(Scratch s, string name = "fw.bin", string version = "2.1.0")
+        static string Firmware(Scratch s)
         {
-            string path = s.In(name);
-            File.WriteAllBytes(path, Part(0x01, "Product=Puck One\nVersion=" + version + "\n", Image).Concat(Part(0x07, "Name=Fonts\n", new byte[] { 1, 2, 3 })).ToArray());
+            string path = s.In("fw.bin");
+            File.WriteAllBytes(path, Part(0x01, "Product=Sample One\nVersion=2.1.0\n", Image).Concat(Part(0x07, "Name=Fonts\n", new byte[] { 1, 2, 3 })).ToArray());
             return path;
         }
 
@@ -34,7 +34,7 @@ namespace Tests
             using var s = new Scratch(withReader: false);
             var meta = s.Run("003", "--file-meta", Firmware(s));
             Assert.Equal(0, meta.Code);
-            Assert.Contains("Product=Puck One\nVersion=2.1.0", meta.Out);
+            Assert.Contains("Product=Sample One\nVersion=2.1.0", meta.Out);
             Assert.DoesNotContain("Name=Fonts", meta.Out);
 
             File.WriteAllBytes(s.In("other.bin"), Part(0x07, "Name=Fonts\n", new byte[] { 1 }));
@@ -48,7 +48,7 @@ namespace Tests
             using var s = new Scratch(withReader: false);
             string file = Firmware(s);
             var details = s.Run("003", "--file-details", file);
-            Assert.Contains("Part type 01 (Firmware)\nProduct=Puck One\nVersion=2.1.0\nSize: 600 bytes\nCRC: " + Crc32.HashToUInt32(Image).ToString("X08"), details.Out);
+            Assert.Contains("Part type 01 (Firmware)\nProduct=Sample One\nVersion=2.1.0\nSize: 600 bytes\nCRC: " + Crc32.HashToUInt32(Image).ToString("X08"), details.Out);
             Assert.Contains("Part type 07\nName=Fonts\nSize: 3 bytes", details.Out);
 
             byte[] corrupt = File.ReadAllBytes(file);

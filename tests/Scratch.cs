@@ -27,16 +27,15 @@ namespace Tests
         public string In(string name) => Path.Combine(Folder, name);
 
         /// <summary>Another reader: a copy of the sample under another name, with its state changed.</summary>
-        public string AddReader(string name, Action<JsonNode> change)
+        public void AddReader(string name, Action<JsonNode> change)
         {
             JsonNode state = JsonNode.Parse(File.ReadAllText(Reader));
             change(state);
             string path = Path.Combine(Devices, name);
             File.WriteAllText(path, state.ToJsonString());
-            return path;
         }
 
-        public JsonNode State(string path = null) => JsonNode.Parse(File.ReadAllText(path ?? Reader));
+        public JsonNode State() => JsonNode.Parse(File.ReadAllText(Reader));
 
         /// <summary>Runs a built part, e.g. "001", and returns its exit code (as the program gave it) and its output.</summary>
         public (int Code, string Out) Run(string part, params string[] args)

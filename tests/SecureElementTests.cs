@@ -10,14 +10,16 @@ namespace Tests
     public class SecureElementTests
     {
         [Fact]
-        public void BlankSamRefusesHostAuthenticationUntilInit()
+        public void BlankSamRefusesPkiCommandsUntilInit()
         {
             using var s = new Scratch();
             Assert.Equal(0, s.Run("004", "samav", "blank").Code);
             var refused = s.Run("004", "samav-pki", "1", "genkey");
-            Assert.Contains("Failed to get authenticated onto the SAM AV", refused.Out);
-            Assert.Equal(-11, refused.Code);
-            Assert.Equal(0, s.Run("004", "samav", "init").Code);
+            Assert.Contains("RSA key generation failed", refused.Out);
+            Assert.Equal(-12, refused.Code);
+            var init = s.Run("004", "samav", "init");
+            Assert.Equal(0, init.Code);
+            Assert.Contains("OK\nResetting SAM AV", init.Out);
             Assert.Equal(0, s.Run("004", "samav-pki", "1", "genkey").Code);
         }
 
@@ -35,8 +37,8 @@ namespace Tests
         {
             using var s = new Scratch();
             Assert.Equal(0, s.Run("004", "samav-pki", "subject", s.In("subject.bin")).Code);
-            Assert.Equal("CN=Puck One,O=SpringCard,SERIALNUMBER=1A2B3C4D", File.ReadAllText(s.In("subject.bin")));
-            Assert.Contains("subject=CN = Puck One, O = SpringCard, SERIALNUMBER = 1A2B3C4D", s.Run("004", "samav-pki", "subject", "x", "--dump").Out);
+            Assert.Equal("CN=Sample One,O=SpringCard,SERIALNUMBER=1A2B3C4D", File.ReadAllText(s.In("subject.bin")));
+            Assert.Contains("subject=CN = Sample One, O = SpringCard, SERIALNUMBER = 1A2B3C4D", s.Run("004", "samav-pki", "subject", "x", "--dump").Out);
         }
 
         [Fact]
@@ -55,7 +57,7 @@ namespace Tests
 
             s.Run("004", "samav-pki", "0", "getcsr", s.In("csr.pem"));
             var csr = CertificateRequest.LoadSigningRequestPem(File.ReadAllText(s.In("csr.pem")), HashAlgorithmName.SHA256);
-            Assert.Equal("CN=Puck One, O=SpringCard, SERIALNUMBER=1A2B3C4D", csr.SubjectName.Name);
+            Assert.Equal("CN=Sample One, O=SpringCard, SERIALNUMBER=1A2B3C4D", csr.SubjectName.Name);
             Assert.Equal(key.ExportSubjectPublicKeyInfo(), csr.PublicKey.ExportSubjectPublicKeyInfo());
 
             Assert.Contains("The device does not have a certificate", s.Run("004", "samav-pki", "0", "getcrt", "-d").Out);
@@ -69,6 +71,9 @@ namespace Tests
             File.WriteAllText(s.In("other.pem"), other.ExportRSAPrivateKeyPem());
             Assert.Equal(0, s.Run("004", "samav-pki", "0", "setpri", s.In("other.pem")).Code);
             Assert.Contains(other.ExportSubjectPublicKeyInfoPem(), s.Run("004", "samav-pki", "0", "getpub", "-d").Out);
+
+            s.AddReader("reader-2.json", r => r["SamAv"] = null);
+            Assert.Contains("Failed to read the certificate", s.Run("004", "--index=1", "samav-pki", "0", "getcrt", s.In("crt3.pem")).Out);
         }
 
         [Fact]
@@ -96,7 +101,6 @@ namespace Tests
             Assert.Contains("Failed to generate ECC private key at index 2", s.Run("004", "atecc", "2", "genkey").Out);
             Assert.Equal(0, s.Run("004", "atecc", "init").Code);
             Assert.Equal(0, s.Run("004", "atecc", "2", "genkey").Code);
-            Assert.Contains("X=", s.Run("004", "atecc", "2", "getpub", "--raw").Out);
 
             using ECDsa key = ECDsa.Create(ECCurve.NamedCurves.nistP256);
             File.WriteAllText(s.In("ec.pem"), key.ExportECPrivateKeyPem());

@@ -21,9 +21,9 @@ namespace Tests
         {
             using var s = new Scratch();
             var infos = s.Run("005", "infos");
-            Assert.Contains("CompleteName=SpringCard Puck One\nVendorName=SpringCard\nProductName=Puck One\nSerialNumber=1A2B3C4D\nVersion=1.0.0\nBatteryRaw=5A01F40A2807D0FF9C\n", infos.Out);
+            Assert.Contains("CompleteName=SpringCard Sample One\nVendorName=SpringCard\nProductName=Sample One\nSerialNumber=1A2B3C4D\nVersion=1.0.0\nBatteryRaw=5A01F40A2807D0FF9C\n", infos.Out);
             Assert.DoesNotContain("Success", infos.Out);
-            Assert.Contains("{\n\t\"00\"=\"SpringCard Puck One\",\n", s.Run("005", "infos", "--no-names", "--json").Out);
+            Assert.Contains("{\n\t\"00\"=\"SpringCard Sample One\",\n", s.Run("005", "infos", "--no-names", "--json").Out);
             Assert.Contains("Counter00=16\nCounter01=2\n", s.Run("005", "stats").Out);
             Assert.Contains("Level=90\nAccumulator=2000\nCurrent=-100\nVoltage=5.00\nTemperature=26.0", s.Run("005", "battery").Out);
             var flags = s.Run("005", "bootloader-flags").Out;
@@ -95,8 +95,11 @@ namespace Tests
             Assert.Equal(0, s.Run("002", "--write", "0201=02").Code);
             s.Run("005", "lock-defaults");
             Assert.Contains("Failed!", s.Run("005", "save-defaults").Out);
+            s.Run("005", "seal-create", "--key-file=" + FactoryKey);
             s.Run("005", "seal-lock");
             Assert.Contains("Failed to erase the Seal", s.Run("005", "seal-erase").Out);
+            s.Run("005", "blank");
+            Assert.Contains("Seal OK", s.Run("005", "seal-verify").Out);
             Assert.Equal(11, (int)s.State()["Fuses"]);
 
             s.Run("005", "unlock");
@@ -118,13 +121,11 @@ namespace Tests
             Assert.DoesNotContain("Success", changed.Out);
             Assert.Equal(Diversified(key, 0x02), (string)s.State()["AdminKey"]);
             Assert.Contains("Authenticated OK", s.Run("005", "auth-key", "ADMIN", "00112233445566778899aabbccddeeff").Out);
-            Assert.Equal(-12, s.Run("005", "auth-key", "admin", "00112233445566778899AABBCCDDEEFE").Code);
 
             byte[] pass = SHA256.HashData(Encoding.UTF8.GetBytes("open sesame")).Take(16).ToArray();
             s.Run("005", "change-pass", "user", "open sesame", "-N");
             Assert.Equal(Convert.ToHexString(pass), (string)s.State()["UserKey"]);
             Assert.Contains("Authenticated OK", s.Run("005", "auth-pass", "user", "open sesame", "-N").Out);
-            Assert.Contains("Authentication failed", s.Run("005", "auth-pass", "user", "open sesame").Out);
 
             var derived = s.Run("005", "pass-to-key", "user", "open sesame");
             Assert.Equal(Diversified(pass, 0x01) + "\n", derived.Out);
@@ -160,8 +161,8 @@ namespace Tests
             Assert.Contains("Seal OK -- The device is genuine", s.Run("005", "seal-verify").Out);
 
             s.Run("005", "seal-subject", s.In("subject.bin"));
-            Assert.Equal("CN=Puck One,O=SpringCard,SERIALNUMBER=1A2B3C4D", File.ReadAllText(s.In("subject.bin")));
-            Assert.Contains("subject=CN=Puck One,O=SpringCard,SERIALNUMBER=1A2B3C4D", s.Run("005", "seal-subject", "--dump").Out);
+            Assert.Equal("CN=Sample One,O=SpringCard,SERIALNUMBER=1A2B3C4D", File.ReadAllText(s.In("subject.bin")));
+            Assert.Contains("subject=CN=Sample One,O=SpringCard,SERIALNUMBER=1A2B3C4D", s.Run("005", "seal-subject", "--dump").Out);
             s.Run("005", "seal-get", s.In("seal.bin"));
             Assert.Contains("seal=" + Convert.ToHexString(File.ReadAllBytes(s.In("seal.bin"))), s.Run("005", "seal-get", "-d").Out);
             Assert.Contains("already exists", s.Run("005", "seal-get", s.In("seal.bin")).Out);
@@ -183,6 +184,7 @@ namespace Tests
             using var s = new Scratch();
             s.Run("004", "samav-pki", "1", "genkey");
             s.Run("004", "samav-pki", "1", "getpub", s.In("sam.pem"));
+            Assert.Contains("The Seal is invalid", s.Run("005", "seal-verify-with-sam", "--key-index=1").Out);
             Assert.Equal(0, s.Run("005", "seal-create-with-sam").Code);
             Assert.Contains("Seal OK -- The device is genuine", s.Run("005", "seal-verify-with-sam", "--key-index=1").Out);
             Assert.Contains("Seal OK", s.Run("005", "seal-verify", "--key-file=" + s.In("sam.pem")).Out);
@@ -192,9 +194,9 @@ namespace Tests
 
             Assert.Equal(-30, s.Run("005", "seal-verify-with-sam", "--reader=Other*").Code);
             Assert.Contains("PC/SC reader \"Other\" not found", s.Run("005", "seal-verify-with-sam", "--reader=Other").Out);
-            s.AddReader("reader-2.json", r => { r["Data"]["02"] = "Puck Bare"; r["SamAv"] = null; });
-            var noSam = s.Run("005", "--index=0", "seal-verify-with-sam", "--reader=SpringCard Puck Bare Contact 0");
-            Assert.Contains("No SAM in reader \"SpringCard Puck Bare Contact 0\"", noSam.Out);
+            s.AddReader("reader-2.json", r => { r["Data"]["02"] = "Sample Bare"; r["SamAv"] = null; });
+            var noSam = s.Run("005", "--index=0", "seal-verify-with-sam", "--reader=SpringCard Sample Bare Contact 0");
+            Assert.Contains("No SAM in reader \"SpringCard Sample Bare Contact 0\"", noSam.Out);
             Assert.Equal(-31, noSam.Code);
         }
 

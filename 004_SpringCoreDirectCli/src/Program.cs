@@ -38,8 +38,8 @@ namespace SpringCoreDirectCli
             bool action_ok = false;
 
             // The SAM AV is opened and authenticated here so every SAM action starts from an
-            // authenticated session; actions parsed with dontOpenTarget (init, subject, getcrt,
-            // setcrt) skip this step.
+            // authenticated session; actions parsed with dontOpenTarget (subject, getcrt, setcrt)
+            // skip this step.
             if ((programParameters.target == Target.SamAv) && (!programParameters.dontOpenTarget))
             {
                 if (!device.SamAv.Open())
@@ -392,10 +392,6 @@ namespace SpringCoreDirectCli
         {
             if (!ParseArgsCommon(args, ref optind, parameters))
                 return false;
-
-            // A blank SAM refuses host authentication, so init opens the SAM itself, without it.
-            if (parameters.action == Action.Init)
-                parameters.dontOpenTarget = true;
 
             if (parameters.action == Action.Unknown)
             {
@@ -866,8 +862,8 @@ namespace SpringCoreDirectCli
             switch (programParameters.action)
             {
                 case Action.Init:
-                    // Opens the SAM here since init runs without the open in main, and blank
-                    // opens it again.
+                    // Opens the SAM again here since init and blank may run with or without the
+                    // open in main.
                     if (!device.SamAv.Open())
                     {
                         Console.WriteLine("Failed to access the SAM AV");

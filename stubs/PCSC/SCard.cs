@@ -79,7 +79,9 @@ namespace SpringCard.PCSC.CardHelpers
 
         public Result PKIGenerateHash(EPKIHash algorithm, byte[] data, out byte[] hash)
         {
-            return SamAvState.Hash((byte)algorithm, data, out hash) ? Result.Success : Result.Error;
+            hash = null;
+            SamAvState sam = channel.Sam;
+            return ((sam != null) && sam.Hash((byte)algorithm, data, out hash)) ? Result.Success : Result.Error;
         }
 
         public Result PKIGenerateSignature(byte keyIndex, EPKIHash algorithm, byte[] hash, out byte[] signature)

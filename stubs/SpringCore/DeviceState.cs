@@ -25,8 +25,7 @@ namespace SpringCard.SpringCore.Direct
         /// <summary>Bootloader flags, 16 bytes in hex: see DirectDevice.BootloaderFlags.</summary>
         public string Bootloader { get; set; }
         public bool InDfu { get; set; }
-        /// <summary>The flashed firmware: its meta lines and its image (hex), which sits at the firmware begin address.</summary>
-        public string FirmwareMeta { get; set; }
+        /// <summary>The flashed firmware image (hex), which sits at the firmware begin address.</summary>
         public string FirmwareImage { get; set; }
         /// <summary>The secure elements; null when the reader has none.</summary>
         public SamAvState SamAv { get; set; }

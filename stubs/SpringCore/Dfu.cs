@@ -1,4 +1,4 @@
-// Stand-in for the reader SDK's firmware upgrade (DFU) functions and firmware file format (design: stand-ins.md, section 5).
+// Stand-in for the reader SDK's firmware upgrade (DFU) functions and firmware file format (the README tells the format).
 using SpringCard.LibCs;
 using System;
 using System.Collections.Generic;
@@ -158,7 +158,7 @@ namespace SpringCard.SpringCore.Direct
             public bool ResetInDFU()
             {
                 device.state.InDfu = true;
-                return true;
+                return device.Keep();
             }
 
             public bool Reset()
@@ -179,7 +179,6 @@ namespace SpringCard.SpringCore.Direct
                     return !forceReset || Reset();
 
                 device.state.FirmwareImage = BinConvert.ToHex(firmware.Image);
-                device.state.FirmwareMeta = Encoding.UTF8.GetString(firmware.Meta);
                 device.state.Data["05"] = MetaValue(firmware.Meta, "Version") ?? "";
                 return Reset();
             }

@@ -55,12 +55,14 @@ namespace SpringCard.SpringCore.Direct
         {
             List<string> result = new List<string>();
             string folder = Environment.GetEnvironmentVariable("SPRINGCORE_DEVICES");
-            bool listed = (mode & (ListMode.DirectUsb | ListMode.SpringCoreLikePcsc | ListMode.AnyPcsc)) != 0;
+            bool all = (mode & (ListMode.DirectUsb | ListMode.AnyPcsc)) != 0;
             if (((mode & ListMode.Companion) != 0) && (CompanionDirectDevice.DetectedApiUrl != null))
-                listed = true;
-            if (listed && !string.IsNullOrEmpty(folder) && Directory.Exists(folder))
+                all = true;
+            // The SpringCore-like PC/SC mode alone lists only the readers whose vendor is SpringCard.
+            bool springCardOnly = !all && ((mode & ListMode.SpringCoreLikePcsc) != 0);
+            if ((all || springCardOnly) && !string.IsNullOrEmpty(folder) && Directory.Exists(folder))
             {
-                result.AddRange(Directory.GetFiles(folder, "*.json"));
+                result.AddRange(Directory.GetFiles(folder, "*.json").Where(file => all || string.Equals(DeviceState.Load(file)?.Text(0x01), "SpringCard", StringComparison.OrdinalIgnoreCase)));
                 result.Sort(StringComparer.Ordinal);
             }
             return result;
@@ -89,6 +91,13 @@ namespace SpringCard.SpringCore.Direct
             if (state != null)
                 state.Save(path);
             state = null;
+        }
+
+        /// <summary>Writes the reader's file back at once, as a device keeps each change.</summary>
+        bool Keep()
+        {
+            state.Save(path);
+            return true;
         }
 
         public bool Exchange(CLA cla, byte ins, byte[] data, int timeout)
@@ -139,6 +148,7 @@ namespace SpringCard.SpringCore.Direct
                     if ((data[0] == 0x01) && ((state.Fuses & FuseConstants) != 0))
                         return new byte[] { StaLocked };
                     state.Registers[BinConvert.ToHex(data, 0, 2)] = BinConvert.ToHex(data, 2, data.Length - 2);
+                    Keep();
                     return Answer(null);
 
                 case 0x22:
@@ -149,12 +159,14 @@ namespace SpringCard.SpringCore.Direct
                     if ((data.Length != 0) && (data.Length != 2))
                         return new byte[] { StaWrongParameters };
                     LoadFactoryConfig((data.Length == 0) ? 0x0002 : ((data[0] << 8) | data[1]));
+                    Keep();
                     return Answer(null);
 
                 case 0x84:
                     if ((state.Fuses & FuseDefaults) != 0)
                         return new byte[] { StaLocked };
                     state.Defaults = Area(0x02);
+                    Keep();
                     return Answer(null);
 
                 case 0x85:
@@ -166,10 +178,12 @@ namespace SpringCard.SpringCore.Direct
                         return new byte[] { StaWrongParameters };
                     DateTime set = new DateTime((data[0] << 8) | data[1], data[2], data[3], data[4], data[5], data[6], DateTimeKind.Utc);
                     state.ClockOffset = (set - DateTime.UtcNow).TotalSeconds;
+                    Keep();
                     return Answer(null);
 
                 case 0x8E:
                     state.InDfu = false;
+                    Keep();
                     return Answer(null);
 
                 case 0x8F:
@@ -188,7 +202,7 @@ namespace SpringCard.SpringCore.Direct
         }
 
         /// <summary>Blanks what the mask names: 0001 statistics, 0002 configuration (back to the saved
-        /// defaults), 0004 templates, 0008 the seal, 0010 the AES keys, 0020 the serial number.</summary>
+        /// defaults), 0004 templates, 0008 the seal (unless it is locked), 0010 the AES keys, 0020 the serial number.</summary>
         void LoadFactoryConfig(int mask)
         {
             foreach (var area in new[] { (0x0001, (byte)0x04), (0x0002, (byte)0x02), (0x0004, (byte)0x03) })
@@ -198,7 +212,7 @@ namespace SpringCard.SpringCore.Direct
             if ((mask & 0x0002) != 0)
                 foreach (var register in state.Defaults)
                     state.Registers[register.Key] = register.Value;
-            if ((mask & 0x0008) != 0)
+            if (((mask & 0x0008) != 0) && ((state.Fuses & FuseSeal) == 0))
                 state.Seal = null;
             if ((mask & 0x0010) != 0)
                 state.UserKey = state.AdminKey = null;
@@ -258,7 +272,7 @@ namespace SpringCard.SpringCore.Direct
                 state.AdminKey = BinConvert.ToHex(value);
             else
                 state.UserKey = BinConvert.ToHex(value);
-            return true;
+            return Keep();
         }
 
         public bool ResetAuthentication()
@@ -351,13 +365,13 @@ namespace SpringCard.SpringCore.Direct
             public bool LockFuses(byte fuses)
             {
                 device.state.Fuses |= fuses;
-                return true;
+                return device.Keep();
             }
 
             public bool UnlockFuses(byte fuses)
             {
                 device.state.Fuses &= ~fuses;
-                return true;
+                return device.Keep();
             }
 
             public bool GetSealSubject(out byte[] subject)
@@ -378,7 +392,7 @@ namespace SpringCard.SpringCore.Direct
                 if ((device.state.Fuses & FuseSeal) != 0)
                     return false;
                 device.state.Seal = (signature == null) ? null : BinConvert.ToHex(signature);
-                return true;
+                return device.Keep();
             }
         }
     }

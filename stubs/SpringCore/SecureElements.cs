@@ -8,7 +8,8 @@ using System.Security.Cryptography.X509Certificates;
 
 namespace SpringCard.SpringCore.Direct
 {
-    /// <summary>The SAM AV: its mode, and per PKI key index (0 or 1) an RSA key (PKCS#1, hex) and a certificate (hex).</summary>
+    /// <summary>The SAM AV: its mode, and per PKI key index (0 or 1) an RSA key (PKCS#1, hex) and a certificate (hex).
+    /// The PKI and RSA commands need AV2 mode.</summary>
     class SamAvState
     {
         /// <summary>The SAM's code for SHA-256.</summary>
@@ -21,16 +22,16 @@ namespace SpringCard.SpringCore.Direct
         public RSA Key(byte index)
         {
             string hex;
-            if ((index > 1) || !PkiKeys.TryGetValue(index.ToString(), out hex))
+            if (!Av2 || (index > 1) || !PkiKeys.TryGetValue(index.ToString(), out hex))
                 return null;
             RSA key = RSA.Create();
             key.ImportRSAPrivateKey(BinConvert.HexToBytes(hex), out _);
             return key;
         }
 
-        public static bool Hash(byte algorithm, byte[] data, out byte[] hash)
+        public bool Hash(byte algorithm, byte[] data, out byte[] hash)
         {
-            hash = (algorithm == Sha256) ? System.Security.Cryptography.SHA256.HashData(data) : null;
+            hash = (Av2 && (algorithm == Sha256)) ? System.Security.Cryptography.SHA256.HashData(data) : null;
             return hash != null;
         }
 
@@ -47,7 +48,7 @@ namespace SpringCard.SpringCore.Direct
         public bool Verify(byte index, byte algorithm, byte[] hash, byte[] signature)
         {
             using (RSA key = Key(index))
-                return (key != null) && (algorithm == Sha256) && key.VerifyHash(hash, signature, HashAlgorithmName.SHA256, RSASignaturePadding.Pss);
+                return (key != null) && (algorithm == Sha256) && (signature != null) && key.VerifyHash(hash, signature, HashAlgorithmName.SHA256, RSASignaturePadding.Pss);
         }
     }
 
@@ -73,6 +74,8 @@ namespace SpringCard.SpringCore.Direct
         {
             readonly DirectDevice device;
             SamAvState Sam { get { return device.state.SamAv; } }
+            /// <summary>A SAM in AV2 mode, which the PKI and RSA commands need.</summary>
+            bool Av2 { get { return (Sam != null) && Sam.Av2; } }
 
             internal SamAvI(DirectDevice device)
             {
@@ -80,24 +83,30 @@ namespace SpringCard.SpringCore.Direct
             }
 
             public bool Open() { return Sam != null; }
-            public bool HostAuth() { return (Sam != null) && Sam.Av2; }
+            public bool HostAuth() { return Sam != null; }
             public bool Close() { return Sam != null; }
 
             public bool FormatAv2()
             {
+                if (Sam == null)
+                    return false;
                 Sam.Av2 = true;
-                return true;
+                return device.Keep();
             }
 
+            /// <summary>Clears the keys and certificates and leaves AV2 mode.</summary>
             public bool RestoreFactoryDefaults()
             {
+                if (Sam == null)
+                    return false;
                 device.state.SamAv = new SamAvState();
-                return true;
+                return device.Keep();
             }
 
             public bool PkiGenerateHash(byte algorithm, byte[] data, out byte[] hash)
             {
-                return SamAvState.Hash(algorithm, data, out hash);
+                hash = null;
+                return (Sam != null) && Sam.Hash(algorithm, data, out hash);
             }
 
             public bool PkiGetCertificateSubject(out byte[] subject)
@@ -108,31 +117,31 @@ namespace SpringCard.SpringCore.Direct
 
             public bool PkiGenRsa(byte index)
             {
-                if (index > 1)
+                if (!Av2 || (index > 1))
                     return false;
                 using (RSA key = RSA.Create(2048))
                     Sam.PkiKeys[index.ToString()] = BinConvert.ToHex(key.ExportRSAPrivateKey());
-                return true;
+                return device.Keep();
             }
 
             public bool PkiSetPrivateKey(byte index, RSAPrivateKey key)
             {
-                if (index > 1)
+                if (!Av2 || (index > 1))
                     return false;
                 Sam.PkiKeys[index.ToString()] = BinConvert.ToHex(key.Pkcs1);
-                return true;
+                return device.Keep();
             }
 
             public bool PkiGetPrivateKey(byte index, out byte[] key)
             {
-                using (RSA rsa = Sam.Key(index))
+                using (RSA rsa = Sam?.Key(index))
                     key = rsa?.ExportRSAPrivateKey();
                 return key != null;
             }
 
             public bool PkiGetPublicKey(byte index, out byte[] key)
             {
-                using (RSA rsa = Sam.Key(index))
+                using (RSA rsa = Sam?.Key(index))
                     key = rsa?.ExportSubjectPublicKeyInfo();
                 return key != null;
             }
@@ -140,7 +149,7 @@ namespace SpringCard.SpringCore.Direct
             public bool PkiGetX509Csr(byte index, out byte[] csr)
             {
                 csr = null;
-                using (RSA rsa = Sam.Key(index))
+                using (RSA rsa = Sam?.Key(index))
                 {
                     if (rsa == null)
                         return false;
@@ -152,27 +161,28 @@ namespace SpringCard.SpringCore.Direct
 
             public bool PkiSetCertificate(byte index, byte[] certificate)
             {
-                if (index > 1)
+                if (!Av2 || (index > 1))
                     return false;
                 Sam.Certificates[index.ToString()] = BinConvert.ToHex(certificate);
-                return true;
+                return device.Keep();
             }
 
             public bool PkiGetCertificate(byte index, out byte[] certificate)
             {
                 string hex = null;
-                certificate = ((index <= 1) && Sam.Certificates.TryGetValue(index.ToString(), out hex)) ? BinConvert.HexToBytes(hex) : null;
-                return index <= 1;
+                certificate = (Av2 && (index <= 1) && Sam.Certificates.TryGetValue(index.ToString(), out hex)) ? BinConvert.HexToBytes(hex) : null;
+                return Av2 && (index <= 1);
             }
 
             public bool PkiGenerateSignature(byte index, byte algorithm, byte[] hash, out byte[] signature)
             {
-                return Sam.Sign(index, algorithm, hash, out signature);
+                signature = null;
+                return (Sam != null) && Sam.Sign(index, algorithm, hash, out signature);
             }
 
             public bool PkiVerifySignature(byte index, byte algorithm, byte[] hash, byte[] signature)
             {
-                return Sam.Verify(index, algorithm, hash, signature);
+                return (Sam != null) && Sam.Verify(index, algorithm, hash, signature);
             }
         }
 
@@ -201,7 +211,7 @@ namespace SpringCard.SpringCore.Direct
                 if (State(chip) == null)
                     return false;
                 State(chip).Initialized = true;
-                return true;
+                return device.Keep();
             }
 
             public bool Blank(Chip chip)
@@ -210,7 +220,7 @@ namespace SpringCard.SpringCore.Direct
                     return false;
                 State(chip).Initialized = false;
                 State(chip).Keys.Clear();
-                return true;
+                return device.Keep();
             }
 
             /// <summary>The key slots 0 to 13 of an initialised ATECC.</summary>
@@ -225,7 +235,7 @@ namespace SpringCard.SpringCore.Direct
                 if (!SlotUsable(index) || (key.Length != 32))
                     return false;
                 State(Chip.ATECC608A).Keys[index.ToString()] = BinConvert.ToHex(key);
-                return true;
+                return device.Keep();
             }
 
             public bool GenerateEccPrivateKey(byte index)

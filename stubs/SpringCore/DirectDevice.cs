@@ -59,8 +59,8 @@ namespace SpringCard.SpringCore.Direct
             if (((mode & ListMode.Companion) != 0) && (CompanionDirectDevice.DetectedApiUrl != null))
                 all = true;
             // The SpringCore-like PC/SC mode alone lists only the readers whose vendor is SpringCard.
-            bool springCardOnly = !all && ((mode & ListMode.SpringCoreLikePcsc) != 0);
-            if ((all || springCardOnly) && !string.IsNullOrEmpty(folder) && Directory.Exists(folder))
+            bool listed = all || ((mode & ListMode.SpringCoreLikePcsc) != 0);
+            if (listed && !string.IsNullOrEmpty(folder) && Directory.Exists(folder))
             {
                 result.AddRange(Directory.GetFiles(folder, "*.json").Where(file => all || string.Equals(DeviceState.Load(file)?.Text(0x01), "SpringCard", StringComparison.OrdinalIgnoreCase)));
                 result.Sort(StringComparer.Ordinal);

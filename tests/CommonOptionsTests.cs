@@ -125,6 +125,9 @@ namespace Tests
             var verbose = s.Run("002", "--verbose", "--read", "0202");
             Assert.Contains("<<< 58 810202", verbose.Out);
             Assert.Contains(">>> 000A0B", verbose.Out);
+            // -v alone takes no level from the option after it.
+            Assert.Contains("\t0: Sample One", s.Run("001", "-v", "-l").Out);
+            Assert.Contains("<<< 58 810202", s.Run("002", "-v", "--read", "0202").Out);
         }
     }
 }

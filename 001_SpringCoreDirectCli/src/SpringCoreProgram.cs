@@ -261,6 +261,7 @@ namespace SpringCoreDirectCli
                     {
                         wildcard = args[i];
                         args = args.Where(o => o != wildcard).ToArray();
+                        i--;
                     }
                 }
             }
@@ -294,7 +295,7 @@ namespace SpringCoreDirectCli
 
             // In the Getopt string, ':' means the option takes a required argument and '::' means
             // an optional one. Subclasses append their own letters.
-            string optstring = "lLi:pPDU:A:bqv:hVBC::";
+            string optstring = "lLi:pPDU:A:bqv::hVBC::";
             OverrideArgsString(ref optstring);
 
             Getopt g = new Getopt(AppInfo.Name, args, optstring, lo.ToArray());
@@ -320,8 +321,9 @@ namespace SpringCoreDirectCli
                         break;
 
                     case 'i':
-                        // int.Parse throws on a non-numeric index instead of returning false.
-                        deviceIndex = int.Parse(v);
+                        // A non-numeric index gets the usage error of an unknown argument.
+                        if (!int.TryParse(v, out deviceIndex))
+                            goto default;
                         break;
 
                     case 'p':
@@ -649,7 +651,7 @@ namespace SpringCoreDirectCli
                     {
                         string p = device.GetProductName();
                         device.Close();
-                        if (WildCardMatch(wildcard, p))
+                        if (p != null && WildCardMatch(wildcard, p))
                         {
                             Console.WriteLine(String.Format("Matching device {0}: {1}", i, p));
                             deviceIndex = i;

@@ -270,9 +270,10 @@ namespace SpringCoreDirectCli
                     if (args[c].Contains("*") || args[c].Contains("?"))
                     {
                         wildcard = args[c];
-                        // The original loop keeps walking the old array with its old length,
-                        // because the filtered array is only used by Getopt further down.
+                        // The loop walks the filtered array, so it steps back onto the argument
+                        // that moved into this place.
                         args = args.Where(o => o != wildcard).ToArray();
+                        c--;
                     }
                 }
             }
@@ -303,7 +304,7 @@ namespace SpringCoreDirectCli
 
             OverrideArgsOptions(ref longopts);
 
-            string shortopts = "lLi:pPDU:A:bqv:hVBC::";
+            string shortopts = "lLi:pPDU:A:bqv::hVBC::";
             OverrideArgsString(ref shortopts);
 
             Getopt g = new Getopt(AppInfo.Name, args, shortopts, longopts.ToArray());
@@ -329,10 +330,9 @@ namespace SpringCoreDirectCli
                         showDeviceDetails = true;
                         break;
                     case 'i':
-                        // int.Parse throws on text that is not a number instead of returning
-                        // false, so a bad --index value ends with an exception and not with a
-                        // usage message.
-                        deviceIndex = int.Parse(o);
+                        // Text that is not a number gets the usage message of an unknown argument.
+                        if (!int.TryParse(o, out deviceIndex))
+                            goto default;
                         break;
                     case 'p':
                         accessMode = AccessMode.PCSC;

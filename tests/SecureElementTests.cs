@@ -39,6 +39,7 @@ namespace Tests
             Assert.Equal(0, s.Run("004", "samav-pki", "subject", s.In("subject.bin")).Code);
             Assert.Equal("CN=Sample One,O=SpringCard,SERIALNUMBER=1A2B3C4D", File.ReadAllText(s.In("subject.bin")));
             Assert.Contains("subject=CN = Sample One, O = SpringCard, SERIALNUMBER = 1A2B3C4D", s.Run("004", "samav-pki", "subject", "x", "--dump").Out);
+            Assert.Contains("Failed to write the subject", s.Run("004", "samav-pki", "subject", s.In("missing/subject.bin")).Out);
         }
 
         [Fact]
@@ -84,6 +85,10 @@ namespace Tests
             File.WriteAllBytes(s.In("hash.bin"), SHA256.HashData(new byte[] { 1, 2, 3 }));
             Assert.Equal(0, s.Run("004", "samav-rsa", "1", "sign", s.In("hash.bin"), s.In("sig.bin")).Code);
             Assert.Contains("Verification OK", s.Run("004", "samav-rsa", "1", "verify", s.In("hash.bin"), s.In("sig.bin")).Out);
+            // --dump prints the signature instead of writing a file.
+            var dumped = s.Run("004", "samav-rsa", "1", "sign", "--dump", s.In("hash.bin"));
+            File.WriteAllBytes(s.In("dumped.bin"), Convert.FromHexString(dumped.Out.Trim()));
+            Assert.Contains("Verification OK", s.Run("004", "samav-rsa", "1", "verify", s.In("hash.bin"), s.In("dumped.bin")).Out);
 
             File.WriteAllBytes(s.In("other.bin"), SHA256.HashData(new byte[] { 4 }));
             Assert.Contains("Failed to verify RSA signature", s.Run("004", "samav-rsa", "1", "verify", s.In("other.bin"), s.In("sig.bin")).Out);

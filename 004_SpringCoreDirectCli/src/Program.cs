@@ -934,7 +934,16 @@ namespace SpringCoreDirectCli
                         }
                         else
                         {
-                            WriteRawFile(outputFiles[0], param);
+                            try
+                            {
+                                WriteRawFile(outputFiles[0], param);
+                            }
+                            catch (Exception e)
+                            {
+                                Console.WriteLine("Failed to write the subject into file {0}", outputFiles[0]);
+                                Console.WriteLine("Error message: {0}", e.Message);
+                                return false;
+                            }
                         }
 
                         action_ok = true;
@@ -967,6 +976,7 @@ namespace SpringCoreDirectCli
                             {
                                 Console.WriteLine("Failed to write the certificate request into file {0}", outputFiles[0]);
                                 Console.WriteLine("Error message: {0}", e.Message);
+                                action_ok = false;
                             }
                         }
                     }
@@ -1018,6 +1028,7 @@ namespace SpringCoreDirectCli
                             {
                                 Console.WriteLine("Failed to write the certificate into file {0}", outputFiles[0]);
                                 Console.WriteLine("Error message: {0}", e.Message);
+                                action_ok = false;
                             }
                         }
                     }
@@ -1033,17 +1044,24 @@ namespace SpringCoreDirectCli
                     }
                     else
                     {
-                        // The signature is already made, so a failed file write is reported but
-                        // still counts as success.
                         action_ok = true;
-                        try
+                        if (outputFiles == null)
                         {
-                            WriteRawFile(outputFiles[0], signature);
+                            Console.WriteLine(BinConvert.tohex(signature));
+                            quiet = true;
                         }
-                        catch (Exception e)
+                        else
                         {
-                            Console.WriteLine("Failed to write the signature into file {0}", outputFiles[0]);
-                            Console.WriteLine("Error message: {0}", e.Message);
+                            try
+                            {
+                                WriteRawFile(outputFiles[0], signature);
+                            }
+                            catch (Exception e)
+                            {
+                                Console.WriteLine("Failed to write the signature into file {0}", outputFiles[0]);
+                                Console.WriteLine("Error message: {0}", e.Message);
+                                action_ok = false;
+                            }
                         }
                     }
                     break;
@@ -1103,6 +1121,7 @@ namespace SpringCoreDirectCli
                             {
                                 Console.WriteLine("Failed to write the public key into file {0}", outputFiles[0]);
                                 Console.WriteLine("Error message: {0}", e.Message);
+                                action_ok = false;
                             }
                         }
                     }
@@ -1134,6 +1153,7 @@ namespace SpringCoreDirectCli
                             {
                                 Console.WriteLine("Failed to write the private key into file {0}", outputFiles[0]);
                                 Console.WriteLine("Error message: {0}", e.Message);
+                                action_ok = false;
                             }
                         }
                     }

@@ -166,6 +166,8 @@ namespace Tests
             s.Run("005", "seal-get", s.In("seal.bin"));
             Assert.Contains("seal=" + Convert.ToHexString(File.ReadAllBytes(s.In("seal.bin"))), s.Run("005", "seal-get", "-d").Out);
             Assert.Contains("already exists", s.Run("005", "seal-get", s.In("seal.bin")).Out);
+            Assert.Contains("Failed to write the subject", s.Run("005", "seal-subject", s.In("missing/subject.bin")).Out);
+            Assert.Contains("Failed to write the Seal", s.Run("005", "seal-get", s.In("missing/seal.bin")).Out);
 
             Assert.Equal(0, s.Run("005", "seal-erase").Code);
             Assert.Contains("Seal missing", s.Run("005", "seal-verify").Out);

@@ -639,7 +639,16 @@ namespace SpringCoreDirectCli
                             }
                             else
                             {
-                                WriteRawFile(outputFiles[0], subject);
+                                try
+                                {
+                                    WriteRawFile(outputFiles[0], subject);
+                                }
+                                catch (Exception e)
+                                {
+                                    Console.WriteLine("Failed to write the subject into file {0}", outputFiles[0]);
+                                    Console.WriteLine("Error message: {0}", e.Message);
+                                    break;
+                                }
                             }
                             success = true;
                         }
@@ -661,7 +670,16 @@ namespace SpringCoreDirectCli
                             }
                             else
                             {
-                                WriteRawFile(outputFiles[0], sig);
+                                try
+                                {
+                                    WriteRawFile(outputFiles[0], sig);
+                                }
+                                catch (Exception e)
+                                {
+                                    Console.WriteLine("Failed to write the Seal into file {0}", outputFiles[0]);
+                                    Console.WriteLine("Error message: {0}", e.Message);
+                                    break;
+                                }
                             }
                             success = true;
                         }
@@ -1242,7 +1260,7 @@ namespace SpringCoreDirectCli
         {
             // These letters are appended to the common option string; a letter followed by ':'
             // takes a value.
-            optstring = optstring + "rk:K:nNujydF";
+            optstring = optstring + "r:k:K:nNujydF";
         }
 
         public override bool OnParseArg(int c, string arg)

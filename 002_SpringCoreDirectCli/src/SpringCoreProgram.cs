@@ -656,13 +656,13 @@ namespace SpringCoreDirectCli
             // index checks with the index as the user left it.
             if (wildcard != null)
             {
-                foreach (string device in devices)
+                foreach (string devicePath in devices)
                 {
-                    DirectDevice girp = CreateAndOpenDevice(devices, n);
-                    if (girp != null)
+                    DirectDevice device = CreateAndOpenDevice(devices, n);
+                    if (device != null)
                     {
-                        string DeviceName = girp.GetProductName();
-                        girp.Close();
+                        string DeviceName = device.GetProductName();
+                        device.Close();
                         if (DeviceName != null && WildCardMatch(wildcard, DeviceName))
                         {
                             Console.WriteLine(string.Format("Matching device {0}: {1}", n, DeviceName));
@@ -684,15 +684,15 @@ namespace SpringCoreDirectCli
                 else
                 {
                     Console.WriteLine("Found {0} possibly SpringCore compliant device(s):", devices.Count);
-                    foreach (string device in devices)
+                    foreach (string devicePath in devices)
                     {
-                        DirectDevice girp = CreateAndOpenDevice(devices, n);
-                        if (girp != null)
+                        DirectDevice device = CreateAndOpenDevice(devices, n);
+                        if (device != null)
                         {
-                            string vendorName = girp.GetVendorName();
+                            string vendorName = device.GetVendorName();
                             if (vendorName == null)
                                 vendorName = "Unknow";
-                            string productName = girp.GetProductName();
+                            string productName = device.GetProductName();
                             if (productName == null)
                                 productName = "Unknow";
                             string fullName;
@@ -710,11 +710,11 @@ namespace SpringCoreDirectCli
                             Console.WriteLine("\t{0}: {1}", n, fullName);
                             if (lShowDeviceDetails)
                             {
-                                Console.WriteLine("\t\tSerial Number: {0}", girp.GetSerialNumber());
-                                Console.WriteLine("\t\tVersion:       {0}", girp.GetVersion());
-                                Console.WriteLine("\t\tDevice Path:   {0}", device);
+                                Console.WriteLine("\t\tSerial Number: {0}", device.GetSerialNumber());
+                                Console.WriteLine("\t\tVersion:       {0}", device.GetVersion());
+                                Console.WriteLine("\t\tDevice Path:   {0}", devicePath);
                             }
-                            girp.Close();
+                            device.Close();
                         }
                         n++;
                     }
